@@ -1,0 +1,13 @@
+namespace DataModifier.DataLayer
+{
+    public static class DataLayer
+    {
+        private static IDataSource defaultDataSource;
+
+        public static IDataSource DefaultDataSource
+        {
+            get { return defaultDataSource; }
+            set { defaultDataSource = value; }
+        }
+    }
+}
