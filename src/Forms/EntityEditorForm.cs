@@ -261,6 +261,9 @@ namespace DataModifier.Forms
         {
             ShowInfo(messages.Loading);
             Cursor.Current = Cursors.WaitCursor;
+            // Mono's grid adds a row of its own when its current position moves to a row that it
+            // has not shown yet, so the view offers no new row until the position has settled.
+            currContext.DataTable.DefaultView.AllowNew = false;
             currContext.DataTable.BeginLoadData();
             try
             {
@@ -281,6 +284,9 @@ namespace DataModifier.Forms
             finally
             {
                 currContext.DataTable.EndLoadData();
+                ((CurrencyManager)BindingContext[currContext.DataTable]).Refresh();
+                currContext.DataTable.DefaultView.AllowNew = true;
+                ((CurrencyManager)BindingContext[currContext.DataTable]).Refresh();
                 Cursor.Current = Cursors.Default;
             }
         }
@@ -308,6 +314,12 @@ namespace DataModifier.Forms
             Cursor.Current = Cursors.WaitCursor;
             try
             {
+                // Mono's grid leaves the values of the row being edited proposed when it loses the
+                // focus.
+                foreach (DataRow row in currContext.DataTable.Rows)
+                {
+                    row.EndEdit();
+                }
                 // Replaces negative placeholder IDs with real sequence numbers before saving, so
                 // inserted rows reach the insert procedure with their final keys.
                 DetermineIDs();
