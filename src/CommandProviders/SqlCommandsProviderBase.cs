@@ -131,12 +131,13 @@ namespace DataModifier.CommandProviders
         }
 
         /// <summary>
-        /// No parameters are added, so the delete procedure receives nothing identifying the row.
+        /// The delete procedure finds the row by the key it was stored under.
         /// </summary>
         public virtual void InitDeleteCommand(DbCommand command)
         {
             command.CommandText = DeleteProcedure;
             command.CommandType = CommandType.StoredProcedure;
+            AddOriginalIDParameter(command.Parameters);
         }
         #endregion
 

@@ -351,7 +351,10 @@ namespace DataModifier.Forms
             {
                 for (int i = 0; i < rows.Count; i++)
                 {
-                    DetermineRowID(rows[i], currContext.IDColumnIndex, currContext.TableName);
+                    if (rows[i].RowState != DataRowState.Deleted)
+                    {
+                        DetermineRowID(rows[i], currContext.IDColumnIndex, currContext.TableName);
+                    }
                 }
             }
             finally
@@ -486,9 +489,9 @@ namespace DataModifier.Forms
                     if (DialogResult.Yes == (res = MessageBox.Show("Changes were made. Would you like to save?",
                        "Saving", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Exclamation)))
                     {
-                        // If the save fails, the error is only shown and the form still closes,
-                        // because Cancel is not set.
+                        // A failed save leaves the changes, and the window stays open.
                         SaveFormData();
+                        e.Cancel = Changed;
                     }
                     if (DialogResult.Cancel == res)
                     {
@@ -517,6 +520,11 @@ namespace DataModifier.Forms
             }
             Changed = true;
             ShowInfo(DataModifier.Properties.Resources.Messages_Ready);
+        }
+
+        protected void table_RowDeleted(object sender, DataRowChangeEventArgs e)
+        {
+            Changed = true;
         }
 
         protected void grid_DataError(object sender, DataGridViewDataErrorEventArgs e)

@@ -75,6 +75,7 @@ namespace DataModifier.Forms
             gridSubjects.CellValidating += new DataGridViewCellValidatingEventHandler(gridSubjects_CellValidating);
             gridSubjects.CellEndEdit += new DataGridViewCellEventHandler(grid_CellEndEdit);
             gridSubjects.RowValidating += new DataGridViewCellCancelEventHandler(gridSubjects_RowValidating);
+            currContext.DataTable.RowDeleted += new DataRowChangeEventHandler(table_RowDeleted);
             gridSubjects.DataError += new DataGridViewDataErrorEventHandler(grid_DataError);
         }
 
