@@ -262,7 +262,8 @@ namespace DataModifier.Forms
             ShowInfo(messages.Loading);
             Cursor.Current = Cursors.WaitCursor;
             // Mono's grid adds a row of its own when its current position moves to a row that it
-            // has not shown yet, so the view offers no new row until the position has settled.
+            // has not shown yet, so the view offers no new row until a refresh has settled the
+            // position; a second refresh shows the new row once.
             currContext.DataTable.DefaultView.AllowNew = false;
             currContext.DataTable.BeginLoadData();
             try
