@@ -144,6 +144,11 @@ namespace DataModifier.Tests
             Edit(Grid.Rows[0], "Name", new string('x', 51));
             Assert.Contains("MaxLength", Status);
             Assert.Equal("1 Algebra True", GridRows()[0]);
+
+            DataGridViewCellCancelEventArgs leaveNewRow = new DataGridViewCellCancelEventArgs(0, Grid.NewRowIndex);
+            typeof(DataGridView).GetMethod("OnRowValidating", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(Grid, new object[] { leaveNewRow });
+            Assert.False(leaveNewRow.Cancel);
         }
 
         [Fact]

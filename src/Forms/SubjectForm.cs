@@ -80,14 +80,15 @@ namespace DataModifier.Forms
         }
 
         /// <summary>
-        /// A row with an empty name cannot be left. This catches new rows whose Name cell was never
-        /// edited, which cell validation does not see.
+        /// A row with an empty name cannot be left, except the grid's untouched new row, which it
+        /// drops. This catches new rows whose Name cell was never edited, which cell validation
+        /// does not see.
         /// </summary>
         void gridSubjects_RowValidating(object sender, DataGridViewCellCancelEventArgs e)
         {
             DataGridViewRow row = gridSubjects.Rows[e.RowIndex];
             DataGridViewCell cell = row.Cells[gridSubjects.Columns[SUBJECT_NAME].Index];
-            e.Cancel = !IsNameValid(cell);
+            e.Cancel = !row.IsNewRow && !IsNameValid(cell);
         }
 
         bool IsNameValid(DataGridViewCell cell)
