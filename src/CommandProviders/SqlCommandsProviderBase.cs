@@ -100,7 +100,7 @@ namespace DataModifier.CommandProviders
 
         #endregion
 
-        #region ICommandsProvider Members
+        #region ISIUDCommandsProvider Members
 
         #region ISelectCommandProvider Members
 
