@@ -224,7 +224,7 @@ namespace DataModifier.Forms
 
         /// <summary>
         /// Runs between BeginInit and EndInit on the table so the schema columns are applied as a
-        /// batch. The first column becomes the temporary auto-increment ID.
+        /// batch. The ID column becomes the temporary auto-increment ID.
         /// </summary>
         void EntityEditorForm_LoadFormDataSchema()
         {
@@ -232,7 +232,7 @@ namespace DataModifier.Forms
             try
             {
                 DataLayer.DataLayer.DefaultDataSource.LoadSchema(currContext.DataTable, SchemaType.Source, currContext.SelectCommandProvider);
-                SetupVirtualIDColumn(currContext.DataTable.Columns[0]);
+                SetupVirtualIDColumn(currContext.DataTable.Columns[currContext.IDColumnIndex]);
             }
             catch (Exception ex)
             {
